@@ -15,7 +15,6 @@ using System.Timers;
 using Event = System.Timers.Timer;
 using ChatManagerShared;
 using Campaign = ChatManagerShared.Campaign;
-using PriorityQueues;
 using System.Linq;
 
 namespace ChatBukalapak
@@ -64,7 +63,7 @@ namespace ChatBukalapak
 
                 // A null session leaves access_token empty in the URL. The request then fails and
                 // the method returns null.
-                var request = new HttpRequestMessage(HttpMethod.Get, string.Format("https://api.bukalapak.com/chat/messages?access_token={0}&before={1}&order=desc&limit=10&partner_id={2}", session?.access_token, startDate, idTujuan));
+                var request = new HttpRequestMessage(HttpMethod.Get, string.Format(ApiUrl + "/chat/messages?access_token={0}&before={1}&order=desc&limit=10&partner_id={2}", session?.access_token, startDate, idTujuan));
                 request.Headers.Add("Host", "api.bukalapak.com");
                 request.Headers.Add("Cookie", "<BUKALAPAK_COOKIE>");
                 Step = 2;
@@ -115,7 +114,7 @@ namespace ChatBukalapak
                 Step = 1;
                 var client = new HttpClient();
 
-                var request = new HttpRequestMessage(HttpMethod.Get, string.Format("https://api.bukalapak.com/me?access_token={0}", session?.access_token));
+                var request = new HttpRequestMessage(HttpMethod.Get, string.Format(ApiUrl + "/me?access_token={0}", session?.access_token));
                 request.Headers.Add("Host", "api.bukalapak.com");
                 request.Headers.Add("Cookie", "<BUKALAPAK_COOKIE>");
                 Step = 2;
@@ -217,8 +216,8 @@ namespace ChatBukalapak
                     Data.Status = 0;
                     Data.Start = DateTime.Now.ToUniversalTime();
                     Data.End = DateTime.Now.ToUniversalTime();
-                    Data.ChannelId = 1505;
-                    Data.ChannelNm = "Tokopedia.com";
+                    Data.ChannelId = 1492;
+                    Data.ChannelNm = "Bukalapak";
                     Data.AccountIds = "0";
                     Data.ListIds = "0";
                     Data.Tags = "";
@@ -719,8 +718,35 @@ namespace ChatBukalapak
             }
         }
 
+        /// <summary>
+        /// Publishes the bot's message to "to" as an Account record of the account, through
+        /// RabbitAccount: a text record for TipeMsg "text", else an image record of urlFile.
+        /// </summary>
         public async Task RabbitAccountBOT(string to, dynamic msg, Account account, string TipeMsg = "text", string urlFile = "https://inbox.example/Inbox/img/product-not-found.png")
         {
+            int Step = 0;
+            try
+            {
+                Step = 1;
+                var message = new BukalapakData.BukalapakDatas
+                {
+                    sndr_id = GetBLInstance(account.Id.ToString())?.user_id,
+                    rcvr_id = to,
+                    content = TipeMsg == "text" ? Convert.ToString(msg) : urlFile,
+                    msg_sv_ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1000
+                };
+                if (TipeMsg != "text")
+                {
+                    message.types.Add(new BukalapakData.BukalapakDatasType { type = "image" });
+                }
+
+                Step = 2;
+                await RabbitAccount(message, account, "", "");
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"RabbitAccountBOT step {Step} : {ex.Message}");
+            }
         }
     }
 }

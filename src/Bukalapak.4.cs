@@ -12,9 +12,9 @@ namespace ChatBukalapak
         /// <summary>
         /// Timer handler for the outgoing queue. The timer is stopped on entry and always restarted
         /// in the finally block, so ticks never overlap while earlier sends are still being
-        /// awaited. As async void, any exception escaping the catch would not reach the timer.
+        /// awaited. Start's timer handler awaits the returned task.
         /// </summary>
-        private async void OnTimerSendMessage(object? sender, System.Timers.ElapsedEventArgs e)
+        private async Task OnTimerAntrian(object? sender, System.Timers.ElapsedEventArgs e)
         {
             // Records the last step reached, so the error log shows roughly where processing
             // stopped.
@@ -211,14 +211,19 @@ namespace ChatBukalapak
                         }
                         else
                         {
-                            // Any other source records one bus entry. When the body is empty, the
-                            // first attachment marker takes its place, and that marker is then
-                            // removed so it is not counted twice.
+                            // Any other source records one bus entry, and one more per remaining
+                            // attachment marker. When the body is empty, the first attachment marker
+                            // takes its place, and that marker is then removed so it is not counted
+                            // twice.
                             ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = campaignResult.Body == "" ? ListTextAttachment.FirstOrDefault() : campaignResult.Body, dariCRM = (ToSend.Source == "OutboxCRM" ? true : false) });
 
-                            if (ListTextAttachment.Count > 0)
+                            if (ListTextAttachment.Count > 0 && campaignResult.Body == "")
                             {
                                 ListTextAttachment.Remove(ListTextAttachment.FirstOrDefault());
+                            }
+                            foreach (var lstatc in ListTextAttachment)
+                            {
+                                ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = lstatc, dariCRM = (ToSend.Source == "OutboxCRM" ? true : false) });
                             }
 
                             if (campaignResult.Body != "")

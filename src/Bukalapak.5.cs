@@ -12,7 +12,6 @@ using Serilog;
 using Websocket.Client;
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
-using ChatManagerData;
 
 namespace ChatBukalapak
 {

@@ -19,8 +19,9 @@ namespace ChatBukalapak
         public static IWebsocketClient client;
         public ChatManagerShared.Account Account;
         public BukalapakOutbox Outbox;
-        public string ApiUrl;
-        public string ApiUrlImage;
+        public string ApiUrl = "https://api.bukalapak.com";
+        public string ApiUrlImage = "https://api.bukalapak.com/images";
+        public string WsUrl = "wss://c5.bukalapak.com/palaver/websocket";
         public string sndr_idvalidasi;
         private static void CurrentDomainOnProcessExit(object sender, EventArgs eventArgs)
         {
@@ -112,7 +113,7 @@ namespace ChatBukalapak
                 };
 
                 Step = 4;
-                var url = new Uri("wss://c5.bukalapak.com/palaver/websocket?access_token=" + Session.access_token + "&client_version=20210302&is_staff=false");
+                var url = new Uri(WsUrl + "?access_token=" + Session.access_token + "&client_version=20210302&is_staff=false");
                 sndr_idvalidasi = Session.user_id;
                 Step = 5;
                 client = new WebsocketClient(url, logger, factory)
