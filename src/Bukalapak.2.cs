@@ -444,9 +444,11 @@ namespace ChatBukalapak
                                             if (pesan.content != null & pesan.content != "")
                                             {
                                                 Logger.Debug("From : " + pesan.sndr_id + " - " + pesan.content);
+                                                var productTypes = pesan.types;
                                                 pesan.types = new List<BukalapakDatasType>();
 
                                                 await RabbitContact(pesan, account, "", "", senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                                pesan.types = productTypes;
                                             }
                                         }
                                     }
@@ -750,9 +752,11 @@ namespace ChatBukalapak
                                                 if (pesan.content != null & pesan.content != "")
                                                 {
                                                     Logger.Debug("Send to : " + pesan.rcvr_id + " - " + pesan.content);
+                                                    var productTypes = pesan.types;
                                                     pesan.types = new List<BukalapakDatasType>();
 
                                                     await RabbitAccount(pesan, account, "", "", "0", 0, false);
+                                                    pesan.types = productTypes;
                                                 }
                                             }
 
@@ -769,7 +773,7 @@ namespace ChatBukalapak
                                     InvoicePembeli? inv = await GetInvoice(long.Parse(idInv), account.Id.ToString(), long.Parse(pesan.rcvr_id), true);
 
 
-                                    if (inv.data != null)
+                                    if (inv?.data != null)
                                     {
                                         if (inv.data.Count > 0)
                                         {

@@ -23,7 +23,7 @@ namespace ChatBukalapak
     {
         public int ToolId = 1492;
 
-        public static BukalapakData.BukalapakSessionData Session = new BukalapakData.BukalapakSessionData();
+        public BukalapakData.BukalapakSessionData Session = new BukalapakData.BukalapakSessionData();
         public static Chatbot Bot = null;
 
         public Chatbot Bot2 = null;
@@ -50,7 +50,7 @@ namespace ChatBukalapak
             try
             {
                 Step = 1;
-                var client = new HttpClient();
+                using var client = new HttpClient();
 
                 // Kondisi Tanggal Terakhir
                 DateTime dtNow = DateTime.Now;
@@ -63,11 +63,11 @@ namespace ChatBukalapak
 
                 // A null session leaves access_token empty in the URL. The request then fails and
                 // the method returns null.
-                var request = new HttpRequestMessage(HttpMethod.Get, string.Format(ApiUrl + "/chat/messages?access_token={0}&before={1}&order=desc&limit=10&partner_id={2}", session?.access_token, startDate, idTujuan));
+                using var request = new HttpRequestMessage(HttpMethod.Get, string.Format(ApiUrl + "/chat/messages?access_token={0}&before={1}&order=desc&limit=10&partner_id={2}", session?.access_token, startDate, idTujuan));
                 request.Headers.Add("Host", "api.bukalapak.com");
                 request.Headers.Add("Cookie", "<BUKALAPAK_COOKIE>");
                 Step = 2;
-                var response = await client.SendAsync(request);
+                using var response = await client.SendAsync(request);
                 response.EnsureSuccessStatusCode();
 
 
@@ -112,13 +112,13 @@ namespace ChatBukalapak
             try
             {
                 Step = 1;
-                var client = new HttpClient();
+                using var client = new HttpClient();
 
-                var request = new HttpRequestMessage(HttpMethod.Get, string.Format(ApiUrl + "/me?access_token={0}", session?.access_token));
+                using var request = new HttpRequestMessage(HttpMethod.Get, string.Format(ApiUrl + "/me?access_token={0}", session?.access_token));
                 request.Headers.Add("Host", "api.bukalapak.com");
                 request.Headers.Add("Cookie", "<BUKALAPAK_COOKIE>");
                 Step = 2;
-                var response = await client.SendAsync(request);
+                using var response = await client.SendAsync(request);
                 response.EnsureSuccessStatusCode();
 
 
@@ -183,13 +183,14 @@ namespace ChatBukalapak
                 };
 
                 Step = 2;
-                // Replaces the shared connection and channel in ChatM. The static RabbitContact
-                // and RabbitAccount publish on ChatM._channel and do not open one themselves, so
-                // one must already exist before they run.
-                ChatM._connection = factory.CreateConnection();
+                // Opens the shared connection and channel in ChatM only when they are missing or
+                // closed, and otherwise publishes on the open ones. The static RabbitContact and
+                // RabbitAccount publish on ChatM._channel and do not open one themselves, so one
+                // must already exist before they run.
+                if (ChatM._connection == null || !ChatM._connection.IsOpen) ChatM._connection = factory.CreateConnection();
 
                 Step = 3;
-                ChatM._channel = ChatM._connection.CreateModel();
+                if (ChatM._channel == null || ChatM._channel.IsClosed) ChatM._channel = ChatM._connection.CreateModel();
 
                 Step = 4;
 
@@ -339,13 +340,13 @@ namespace ChatBukalapak
                     {
                         if (message.types[0].type == "reply")
                         {
-                            Data.BodyText = $"{idAlias}[-|<=IdAlias=>|-]{message.types[0].referenced_message.id}";
+                            Data.BodyText = $"{idAlias}[-|<=IdAlias=>|-]{message.types[0].referenced_message?.id}";
                         }
                         else if (message.types.Count > 1)
                         {
                             if (message.types[1].type == "reply")
                             {
-                                Data.BodyText = $"{idAlias}[-|<=IdAlias=>|-]{message.types[1].referenced_message.id}";
+                                Data.BodyText = $"{idAlias}[-|<=IdAlias=>|-]{message.types[1].referenced_message?.id}";
                             }
                             else
                             {
@@ -390,7 +391,7 @@ namespace ChatBukalapak
                         // reply (status 11). The kind of content comes from the first entry.
                         if (msgType.Count > 1)
                         {
-                            var replyMessageTypes = msgType[1].referenced_message.types;
+                            var replyMessageTypes = msgType[1].referenced_message?.types;
 
                             Detail.Status = 11;
 
@@ -414,6 +415,10 @@ namespace ChatBukalapak
                             {
                                 Detail.BodyType = 14;
                                 Data.BodyHtml = PesanTransaksi;
+                            }
+                            else
+                            {
+                                Detail.Body = message?.content;
                             }
                         }
                         else
@@ -491,6 +496,7 @@ namespace ChatBukalapak
                 catch (Exception ex)
                 {
                     Console.WriteLine($"RabbitContact step {Step} : {ex.Message}");
+                    return;
                 }
 
                 Step = 98;
@@ -509,7 +515,7 @@ namespace ChatBukalapak
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"RabbitContact step {Step} : {ex.Message}", "Error");
+                Console.WriteLine($"RabbitContact step {Step} : {ex.Message}");
             }
         }
 
@@ -561,13 +567,13 @@ namespace ChatBukalapak
                     {
                         if (message.types[0].type == "reply")
                         {
-                            Data.BodyText = $"{idAlias}[-|<=IdAlias=>|-]{message.types[0].referenced_message.id}";
+                            Data.BodyText = $"{idAlias}[-|<=IdAlias=>|-]{message.types[0].referenced_message?.id}";
                         }
                         else if (message.types.Count > 1)
                         {
                             if (message.types[1].type == "reply")
                             {
-                                Data.BodyText = $"{idAlias}[-|<=IdAlias=>|-]{message.types[1].referenced_message.id}";
+                                Data.BodyText = $"{idAlias}[-|<=IdAlias=>|-]{message.types[1].referenced_message?.id}";
                             }
                             else
                             {
@@ -606,7 +612,7 @@ namespace ChatBukalapak
 
                         if (msgType.Count > 1)
                         {
-                            var replyMessageTypes = msgType[1].referenced_message.types;
+                            var replyMessageTypes = msgType[1].referenced_message?.types;
 
                             Detail.Status = 11;
 
@@ -624,10 +630,14 @@ namespace ChatBukalapak
                                 Detail.BodyType = 11;
                                 Data.BodyHtml = PesanProduk;
                             }
-                            else
+                            else if (typeReply == "transaction")
                             {
                                 Detail.BodyType = 14;
                                 Data.BodyHtml = PesanTransaksi;
+                            }
+                            else
+                            {
+                                Detail.Body = message?.content;
                             }
                         }
                         else
@@ -706,7 +716,8 @@ namespace ChatBukalapak
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine($"RabbitAccount step {Step} : {ex.Message}", "Error");
+                    Console.WriteLine($"RabbitAccount step {Step} : {ex.Message}");
+                    return;
                 }
 
                 Step = 99;
@@ -714,7 +725,7 @@ namespace ChatBukalapak
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"RabbitAccount step {Step} : {ex.Message}", "Error");
+                Console.WriteLine($"RabbitAccount step {Step} : {ex.Message}");
             }
         }
 

@@ -198,7 +198,7 @@ namespace ChatBukalapak
                                                 }
                                                 if (TextChoices != "")
                                                 {
-                                                    await SendMessageText(gacc.BotName + ": " + Bpc.payload.text.ToString() + "\n" + TextChoices, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1" ? true : false, replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
+                                                    await SendMessageText(gacc.BotName + ": " + Bpc.payload.text?.ToString() + "\n" + TextChoices, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1" ? true : false, replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
                                                 }
                                             }
                                             break;
@@ -252,7 +252,7 @@ namespace ChatBukalapak
             }
             catch (Exception e2)
             {
-                System.Console.WriteLine($"OnTimerSendMessage step {StepCoding} : {e2.Message}", "Error");
+                System.Console.WriteLine($"OnTimerSendMessage step {StepCoding} : {e2.Message}");
             }
             finally
             {

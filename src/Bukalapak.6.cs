@@ -51,13 +51,13 @@ namespace ChatBukalapak
             try
             {
                 Step = 1;
-                var http = new HttpClient();
+                using var http = new HttpClient();
                 var file = await http.GetByteArrayAsync(url);
 
                 Step = 2;
                 var form = new MultipartFormDataContent();
                 form.Add(new ByteArrayContent(file), "file", Path.GetFileName(new Uri(url).LocalPath));
-                var response = await http.PostAsync($"{ApiUrlImage}?access_token={GetBLInstance(idAkun)?.access_token}", form);
+                using var response = await http.PostAsync($"{ApiUrlImage}?access_token={GetBLInstance(idAkun)?.access_token}", form);
                 response.EnsureSuccessStatusCode();
 
                 Step = 3;
@@ -87,13 +87,13 @@ namespace ChatBukalapak
             try
             {
                 Step = 1;
-                var http = new HttpClient();
+                using var http = new HttpClient();
                 string url = flag
                     ? $"{ApiUrl}/invoices?access_token={session?.access_token}&partner_id={partnerId}"
                     : $"{ApiUrl}/transactions/{id}?access_token={session?.access_token}";
 
                 Step = 2;
-                var response = await http.GetAsync(url);
+                using var response = await http.GetAsync(url);
                 response.EnsureSuccessStatusCode();
 
                 Step = 3;
@@ -127,9 +127,9 @@ namespace ChatBukalapak
         /// </summary>
         private async Task PostChatMessage(string idAkun, string to, string content, List<BukalapakDatasType> types)
         {
-            var http = new HttpClient();
+            using var http = new HttpClient();
             var body = JsonConvert.SerializeObject(new { partner_id = to, content, types }, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-            var response = await http.PostAsync($"{ApiUrl}/chat/messages?access_token={GetBLInstance(idAkun)?.access_token}", new StringContent(body, Encoding.UTF8, "application/json"));
+            using var response = await http.PostAsync($"{ApiUrl}/chat/messages?access_token={GetBLInstance(idAkun)?.access_token}", new StringContent(body, Encoding.UTF8, "application/json"));
             if (!response.IsSuccessStatusCode)
             {
                 throw new HttpRequestException($"{(int)response.StatusCode} {response.ReasonPhrase}: {await response.Content.ReadAsStringAsync()}");

@@ -16,7 +16,7 @@ namespace ChatBukalapak
     using static ChatManagerShared.ChatM;
     public partial class Bukalapak
     {
-        public static IWebsocketClient client;
+        public IWebsocketClient client;
         public ChatManagerShared.Account Account;
         public BukalapakOutbox Outbox;
         public string ApiUrl = "https://api.bukalapak.com";
@@ -223,8 +223,7 @@ namespace ChatBukalapak
             try
             {
                 s = 1;
-                // client is static, so disposing it here closes the connection shared by every
-                // instance of this class.
+                TimerAntrian.Stop();
                 client.Dispose();
                 s = 2;
                 ChatManagerShared.ChatM.Accounts.Remove(account);
@@ -248,6 +247,7 @@ namespace ChatBukalapak
             try
             {
                 s = 1;
+                TimerAntrian.Stop();
                 client.Dispose();
                 s = 2;
                 ChatManagerShared.ChatM.Accounts.Remove(account);

@@ -21,7 +21,7 @@ namespace ChatBukalapak.Tests
 
             Assert.Contains("seller-token", File.ReadAllText($"{ChatM.PathSessions}ChatBukalapak-{AccountId}.json"));
             Assert.Equal("seller-token", Bukalapak.GetBLInstance(AccountId.ToString()).access_token);
-            Assert.True(Bukalapak.client.IsRunning);
+            Assert.True(Plugin.client.IsRunning);
             PluginFixture.Wait(() => Bukalapak.currentName == "Toko Maju Jaya");
         }
 
@@ -38,8 +38,8 @@ namespace ChatBukalapak.Tests
             Fixture.WaitLine(From, l => l.StartsWith("recv 1001:") && l.Contains("\"key\":\"num_unseen_by_user\"") && l.Contains("ACKVALUESERVER"));
             Fixture.WaitLine(From, l => l.StartsWith("recv 1001:") && l.Contains("HEARTBEATCLIENT"));
 
-            Bukalapak.client.StreamFakeMessage(ResponseMessage.TextMessage("[{\"cmd\":\"VALUESERVER\",\"data\":{\"key\":\"typing_by_prtnr\",\"last_value_sv_ts\":41}}]"));
-            Bukalapak.client.StreamFakeMessage(ResponseMessage.TextMessage("[{\"cmd\":\"VALUESERVER\",\"data\":{\"key\":\"last_seen_by_prtnr\",\"last_value_sv_ts\":42}}]"));
+            Plugin.client.StreamFakeMessage(ResponseMessage.TextMessage("[{\"cmd\":\"VALUESERVER\",\"data\":{\"key\":\"typing_by_prtnr\",\"last_value_sv_ts\":41}}]"));
+            Plugin.client.StreamFakeMessage(ResponseMessage.TextMessage("[{\"cmd\":\"VALUESERVER\",\"data\":{\"key\":\"last_seen_by_prtnr\",\"last_value_sv_ts\":42}}]"));
             Fixture.WaitLine(From, l => l.Contains("\"key\":\"last_seen_by_prtnr\",\"last_value_sv_ts\":42"));
             Thread.Sleep(700);
             Assert.DoesNotContain(Fixture.LinesFrom(From), l => l.Contains("typing_by_prtnr"));
@@ -60,7 +60,7 @@ namespace ChatBukalapak.Tests
 
             string ts = (string)record["Data"]["BodyText"];
             string deliver = "[{\"cmd\":\"DELIVER\",\"sv_ts\":5,\"data\":{\"msg_sv_ts\":" + ts + ",\"sndr_id\":\"2002\",\"rcvr_id\":\"1001\",\"content\":\"Ukuran L &amp; M &lt;ready&gt;?\",\"types\":[]}}]";
-            Bukalapak.client.StreamFakeMessage(ResponseMessage.TextMessage(deliver));
+            Plugin.client.StreamFakeMessage(ResponseMessage.TextMessage(deliver));
             Fixture.Post("buyer-token", "1001", "sesudahnya");
             Record("Contact", r => (string)r["Detail"]["Body"] == "sesudahnya");
             Assert.Single(Records(r => (string)r["Data"]["BodyText"] == ts));
@@ -70,8 +70,9 @@ namespace ChatBukalapak.Tests
         public void A_buyers_products_and_transaction_messages_are_published_with_their_fields()
         {
             Start();
-            Fixture.Post("buyer-token", "1001", "", "[{\"type\":\"products\",\"products\":[{\"id\":\"p-11\",\"name\":\"Kaos Polos Hitam\",\"url\":\"http://127.0.0.1:5080/p/kaos\"}]}]");
+            Fixture.Post("buyer-token", "1001", "Dua ini", "[{\"type\":\"products\",\"products\":[{\"id\":\"p-11\",\"name\":\"Kaos Polos Hitam\",\"url\":\"http://127.0.0.1:5080/p/kaos\"},{\"id\":\"p-12\",\"name\":\"Kaos Polos Putih\"}]}]");
             var product = JObject.Parse((string)Record("Contact", r => (int)r["Detail"]["BodyType"] == 11)["Data"]["BodyHtml"]);
+            Record("Contact", r => (int)r["Detail"]["BodyType"] == 11 && ((string)r["Data"]["BodyHtml"]).Contains("p-12"));
             Assert.Equal("p-11", (string)product["Id"]);
             Assert.Equal("Kaos Polos Hitam", (string)product["Name"]);
             Assert.Equal("http://127.0.0.1:5080/p/kaos", (string)product["Url"]);
@@ -131,9 +132,12 @@ namespace ChatBukalapak.Tests
         public void A_send_that_the_service_refuses_is_published_as_Failed()
         {
             Start();
+            var connection = ChatM._connection;
+            Queue("OutboxCRM", "2002", "lampiran rusak", 555, "{\"Filename\":\"sample.png\"}");
             Queue("OutboxCRM", "9999", "ke orang yang tak ada", 556);
 
             var record = Record("Account", r => (string)r["Source"] == "Failed");
+            Assert.Same(connection, ChatM._connection);
             Assert.Equal("9999", (string)record["ToId"]);
             Assert.Equal("ke orang yang tak ada", (string)record["Detail"]["Body"]);
             Assert.Contains("partner not found", (string)record["Detail"]["Subject"]);
@@ -151,6 +155,13 @@ namespace ChatBukalapak.Tests
             {
                 Start("expired-token");
                 PluginFixture.Wait(() => output.ToString().Contains($"Session expired notice: account {AccountId}"));
+
+                // The account's own transaction card, when the invoice lookup fails.
+                PluginFixture.Wait(() => output.ToString().Contains("please update your session"));
+                Plugin.client.StreamFakeMessage(ResponseMessage.TextMessage("[{\"cmd\":\"DELIVER\",\"sv_ts\":6,\"data\":{\"msg_sv_ts\":6,\"sndr_id\":\"1001\",\"rcvr_id\":\"2002\",\"content\":\"\",\"types\":[{\"type\":\"transaction\",\"transaction_id\":\"7001\"}]}}]"));
+                PluginFixture.Wait(() => output.ToString().Split("please update your session").Length > 2);
+                Thread.Sleep(500);
+                Assert.DoesNotContain("PesanMasuk step", output.ToString());
             }
             finally
             {
@@ -161,7 +172,13 @@ namespace ChatBukalapak.Tests
         [Fact]
         public async Task UpdateBot_RabbitAccountBOT_Stop_and_Delete()
         {
+            var first = Start();
+            var firstAccount = Account;
             Start();
+            first.Stop(firstAccount);
+            Assert.False(first.client.IsRunning);
+            Assert.True(Plugin.client.IsRunning);
+
             Account.BotActive = 1;
             Plugin.UpdateBot(Account);
             PluginFixture.Wait(() => Bukalapak.Bot != null && Plugin.Bot2 != null);
@@ -178,7 +195,7 @@ namespace ChatBukalapak.Tests
             Record("Account", r => (string)r["Detail"]["Body"] == "{\"Filename\":\"http://127.0.0.1:5080/file/sample.png\"}");
 
             Plugin.Stop(Account);
-            Assert.False(Bukalapak.client.IsRunning);
+            Assert.False(Plugin.client.IsRunning);
             Assert.DoesNotContain(Account, ChatM.Accounts);
             Assert.Null(Bukalapak.GetBLInstance(AccountId.ToString()));
             Plugin.Delete(Account);

@@ -18,6 +18,12 @@ namespace ChatBukalapak.Tests
             var incoming = Record("Contact", r => (string)r["Detail"]["Body"] == "Kak, yang tadi?");
             Assert.EndsWith("[-|<=IdAlias=>|-]123", (string)incoming["Data"]["BodyText"]);
             Assert.Equal(11, (int)incoming["Detail"]["Status"]);
+            Fixture.Post("buyer-token", "1001", "Yang mana?", "[{\"type\":\"reply\"}]");
+            Assert.Equal(11, (int)Record("Contact", r => (string)r["Detail"]["Body"] == "Yang mana?")["Detail"]["Status"]);
+            Fixture.Post("buyer-token", "1001", "Yang itu", "[{\"type\":\"text\"},{\"type\":\"reply\"}]");
+            Record("Contact", r => (string)r["Detail"]["Body"] == "Yang itu");
+            Fixture.Post("seller-token", "2002", "Ini kak", "[{\"type\":\"text\"},{\"type\":\"reply\"}]");
+            Assert.Equal(1, (int)Record("Account", r => (string)r["Detail"]["Body"] == "Ini kak")["Detail"]["BodyType"]);
 
             string quoted = ((string)incoming["Data"]["BodyText"]).Split('[')[0];
             Queue("OutboxCRM", "2002", "Yang ini kak", 560, idAlias: quoted);
