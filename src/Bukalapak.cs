@@ -23,6 +23,7 @@ namespace ChatBukalapak
         public string ApiUrlImage = "https://api.bukalapak.com/images";
         public string WsUrl = "wss://c5.bukalapak.com/palaver/websocket";
         public string sndr_idvalidasi;
+        private System.Timers.ElapsedEventHandler TimerAntrianTick;
         private static void CurrentDomainOnProcessExit(object sender, EventArgs eventArgs)
         {
             Logger.Warning("Exiting process");
@@ -186,7 +187,9 @@ namespace ChatBukalapak
                 // Guards against overlapping queue runs: a timer tick that arrives while the
                 // previous OnTimerAntrian is still awaiting is skipped rather than queued.
                 bool isDone = true;
-                TimerAntrian.Elapsed += async (sender, e) =>
+                // A second Start on the same instance replaces the handler of the first.
+                TimerAntrian.Elapsed -= TimerAntrianTick;
+                TimerAntrianTick = async (sender, e) =>
                 {
                     if (isDone)
                     {
@@ -197,6 +200,7 @@ namespace ChatBukalapak
                         isDone = true;
                     }
                 };
+                TimerAntrian.Elapsed += TimerAntrianTick;
                 TimerAntrian.Start();
                 Step = 11;
                 BukalapakData.cUser nm = await GetInfo(account.Id.ToString());
@@ -224,6 +228,9 @@ namespace ChatBukalapak
             {
                 s = 1;
                 TimerAntrian.Stop();
+                AppDomain.CurrentDomain.ProcessExit -= CurrentDomainOnProcessExit;
+                AssemblyLoadContext.Default.Unloading -= DefaultOnUnloading;
+                Console.CancelKeyPress -= ConsoleOnCancelKeyPress;
                 client.Dispose();
                 s = 2;
                 ChatManagerShared.ChatM.Accounts.Remove(account);
@@ -248,6 +255,9 @@ namespace ChatBukalapak
             {
                 s = 1;
                 TimerAntrian.Stop();
+                AppDomain.CurrentDomain.ProcessExit -= CurrentDomainOnProcessExit;
+                AssemblyLoadContext.Default.Unloading -= DefaultOnUnloading;
+                Console.CancelKeyPress -= ConsoleOnCancelKeyPress;
                 client.Dispose();
                 s = 2;
                 ChatManagerShared.ChatM.Accounts.Remove(account);
