@@ -18,46 +18,45 @@ namespace ChatBukalapak
         {
             // Records the last step reached, so the error log shows roughly where processing
             // stopped.
-            int StepCoding = 0;
+            int Step = 0;
             // Holds the message being handled when an exception is thrown, so it stays reachable
             // after the loop has moved on.
             RabbitMsg? CurrentMsg = null;
             try
             {
-                StepCoding = 1;
+                Step = 1;
                 TimerAntrian.Stop();
                 List<RabbitMsg> ListLocalMsgQueue = new List<RabbitMsg>();
 
-                StepCoding = 2;
+                Step = 2;
                 // Takes a snapshot of the shared queue with null entries skipped, keeping only
                 // messages for this channel that are processed by this account. Iterating the copy
                 // lets items be removed from the shared queue inside the loop without breaking
                 // enumeration.
                 List<RabbitMsg> ListOnlyMyMsg = ChatM.MsgQueues.Where(x => x != null).Where(x => x.Data.ChannelId == ToolId && x.Detail.ProcessBy == Account.Id).ToList();
 
-                foreach (var MyMsgQueue in ListOnlyMyMsg)
+                foreach (var ToSend in ListOnlyMyMsg)
                 {
-                    CurrentMsg = MyMsgQueue;
-                    RabbitMsg ToSend = MyMsgQueue;
+                    CurrentMsg = ToSend;
                     // The message leaves the shared queue before it is sent. If sending then
                     // fails, the catch only logs, so the message is not requeued and is not
                     // retried on a later tick.
-                    ChatM.MsgQueues.Remove(MyMsgQueue);
-                    StepCoding = 3;
+                    ChatM.MsgQueues.Remove(ToSend);
+                    Step = 3;
                     var AntrianQ = ToSend.Data;
                     var campaignResult = ToSend.Detail;
                     var Contact = ToSend.Contact;
-                    StepCoding = 5;
+                    Step = 5;
                     // The body is always the first text entry, even when empty, because the
                     // campaign outbox call takes it as a list.
                     List<string> MsgText = new List<string>() { campaignResult.Body };
                     List<IdNama> idNama = new List<IdNama>() { new IdNama(ToSend.ToId, ToSend.ToName) };
                     List<ObsalinFile> obsalinFile = new List<ObsalinFile>();
-                    StepCoding = 6;
+                    Step = 6;
                     List<string> ListTextAttachment = new List<string>();
                     if (!String.IsNullOrEmpty(AntrianQ.Attachment))
                     {
-                        StepCoding = 7;
+                        Step = 7;
                         // Attachment holds a JSON array of uploaded files. Each one becomes a URL
                         // under the configured base URL plus "file/", and each adds one marker
                         // text used as a bus record.
@@ -70,7 +69,7 @@ namespace ChatBukalapak
                             ListTextAttachment.Add(Attachment.OriginalName != null || Attachment.OriginalName != "" ? "[-|<=bukalapak=>|-]" : "[-|<=bukalapak=>|-]");
                         }
                     }
-                    StepCoding = 8;
+                    Step = 8;
                     // Campaign messages are only queued in the outbox and recorded for the bus
                     // here; nothing is sent directly on this path.
                     if (ToSend.Source == "Campaign")
@@ -239,10 +238,10 @@ namespace ChatBukalapak
                             // file type.
                             if (obsalinFile.Count() > 0 && campaignResult.Body == "")
                             {
-                                StepCoding = 13;
+                                Step = 13;
                                 foreach (var Attachment in obsalinFile)
                                 {
-                                    StepCoding = 16;
+                                    Step = 16;
                                     await SendMessageImage(Attachment.Filename, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), 0, 0, 0, ToSend.Data.Name, ToSend.Data.DataLookupBy == "1" ? true : false, ToSend.Data.Tags, ToSend.Data.ColumnExcel);
                                 }
                             }
@@ -250,9 +249,9 @@ namespace ChatBukalapak
                     }
                 }
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                System.Console.WriteLine($"OnTimerSendMessage step {StepCoding} : {e2.Message}");
+                System.Console.WriteLine($"OnTimerAntrian step {Step} : {ex.Message}");
             }
             finally
             {

@@ -8,11 +8,10 @@ using Serilog;
 using Serilog.Core;
 using System.Net.Http;
 using System.Collections.Generic;
-using Inbox = ChatManagerShared.AxInbox;
 using RabbitMQ.Client;
 using System.Text;
 using System.Timers;
-using Event = System.Timers.Timer;
+using Timer = System.Timers.Timer;
 using ChatManagerShared;
 using Campaign = ChatManagerShared.Campaign;
 using System.Linq;
@@ -28,7 +27,7 @@ namespace ChatBukalapak
 
         public Chatbot Bot2 = null;
 
-        public static Inbox Inbox = null;
+        public static AxInbox Inbox = null;
 
         public static readonly ManualResetEvent ExitEvent = new ManualResetEvent(false);
         public static DateTime lastEmail = DateTime.Now;
@@ -152,7 +151,7 @@ namespace ChatBukalapak
         /// <summary>
         /// Ticks every 2 seconds once enabled. It starts disabled.
         /// </summary>
-        private readonly Event TimerAntrian = new Event
+        private readonly Timer TimerAntrian = new Timer
         {
             Interval = 2000,
             Enabled = false

@@ -572,15 +572,15 @@ namespace ChatBukalapak
                                             // system can link the echo back to its own send. The
                                             // entry is removed so that each recorded send is
                                             // matched once only.
-                                            ListRabbit? rbts2 = ListPsnRbt.FirstOrDefault((e) =>
+                                            ListRabbit? matchedSend = ListPsnRbt.FirstOrDefault((e) =>
                                                 e.IdTo == pesan.rcvr_id && e.IdFrom == account.Id.ToString() && e.Pesan == pesan.content);
 
-                                            if (rbts2 != null)
+                                            if (matchedSend != null)
                                             {
                                                 // A matched record publishes the message with no
                                                 // product payload, unlike the unmatched path.
-                                                await RabbitAccount(pesan, account, "", "", rbts2.IdAgent, rbts2.IdPesan, rbts2.dariCRM);
-                                                ListPsnRbt.Remove(rbts2);
+                                                await RabbitAccount(pesan, account, "", "", matchedSend.IdAgent, matchedSend.IdPesan, matchedSend.dariCRM);
+                                                ListPsnRbt.Remove(matchedSend);
                                             }
                                             else
                                             {
@@ -674,13 +674,13 @@ namespace ChatBukalapak
                                     Logger.Debug("Send to : " + pesan.rcvr_id + " - " + pesan.content);
 
 
-                                    ListRabbit? rbts2 = ListPsnRbt.FirstOrDefault((e) =>
+                                    ListRabbit? matchedSend = ListPsnRbt.FirstOrDefault((e) =>
                                         e.IdTo == pesan.rcvr_id && e.IdFrom == account.Id.ToString() && e.Pesan == pesan.content);
 
-                                    if (rbts2 != null)
+                                    if (matchedSend != null)
                                     {
-                                        await RabbitAccount(pesan, account, "", "", rbts2.IdAgent, rbts2.IdPesan, rbts2.dariCRM);
-                                        ListPsnRbt.Remove(rbts2);
+                                        await RabbitAccount(pesan, account, "", "", matchedSend.IdAgent, matchedSend.IdPesan, matchedSend.dariCRM);
+                                        ListPsnRbt.Remove(matchedSend);
                                     }
                                     else
                                     {
@@ -696,13 +696,13 @@ namespace ChatBukalapak
                                 {
                                     Step = 14;
                                     Logger.Debug("Send to : " + pesan.rcvr_id + " - Image");
-                                    ListRabbit? rbts2 = ListPsnRbt.FirstOrDefault((e) =>
+                                    ListRabbit? matchedSend = ListPsnRbt.FirstOrDefault((e) =>
                                          e.IdTo == pesan.rcvr_id && e.IdFrom == account.Id.ToString() && e.Pesan == "[-|<=bukalapak=>|-]");
 
-                                    if (rbts2 != null)
+                                    if (matchedSend != null)
                                     {
-                                        await RabbitAccount(pesan, account, "", "", rbts2.IdAgent, rbts2.IdPesan, rbts2.dariCRM);
-                                        ListPsnRbt.Remove(rbts2);
+                                        await RabbitAccount(pesan, account, "", "", matchedSend.IdAgent, matchedSend.IdPesan, matchedSend.dariCRM);
+                                        ListPsnRbt.Remove(matchedSend);
                                     }
                                     else
                                     {
@@ -732,14 +732,14 @@ namespace ChatBukalapak
                                                 Stock = null,
                                                 Notes = ""
                                             };
-                                            ListRabbit? rbts2 = ListPsnRbt.FirstOrDefault((e) =>
+                                            ListRabbit? matchedSend = ListPsnRbt.FirstOrDefault((e) =>
                                                     e.IdTo == pesan.rcvr_id && e.IdFrom == account.Id.ToString() && e.Pesan == pesan.content);
 
-                                            if (rbts2 != null)
+                                            if (matchedSend != null)
                                             {
 
-                                                await RabbitAccount(pesan, account, "", "", rbts2.IdAgent, rbts2.IdPesan, rbts2.dariCRM);
-                                                ListPsnRbt.Remove(rbts2);
+                                                await RabbitAccount(pesan, account, "", "", matchedSend.IdAgent, matchedSend.IdPesan, matchedSend.dariCRM);
+                                                ListPsnRbt.Remove(matchedSend);
                                             }
                                             else
                                             {
@@ -840,13 +840,13 @@ namespace ChatBukalapak
                                 {
                                     Step = 16;
                                     Logger.Debug("Send to : " + pesan.rcvr_id + " - " + pesan.content);
-                                    ListRabbit? rbts2 = ListPsnRbt.FirstOrDefault((e) =>
+                                    ListRabbit? matchedSend = ListPsnRbt.FirstOrDefault((e) =>
                                             e.IdTo == pesan.rcvr_id && e.IdFrom == account.Id.ToString() && e.Pesan == pesan.content);
 
-                                    if (rbts2 != null)
+                                    if (matchedSend != null)
                                     {
-                                        await RabbitAccount(pesan, account, "", "", rbts2.IdAgent, rbts2.IdPesan, rbts2.dariCRM);
-                                        ListPsnRbt.Remove(rbts2);
+                                        await RabbitAccount(pesan, account, "", "", matchedSend.IdAgent, matchedSend.IdPesan, matchedSend.dariCRM);
+                                        ListPsnRbt.Remove(matchedSend);
                                     }
                                     else
                                     {
@@ -862,13 +862,13 @@ namespace ChatBukalapak
                             // A plain text message with no type entries uses the same record
                             // matching as the other text sends. The match depends on the content
                             // being HTML-decoded in the same way as when it was recorded.
-                            ListRabbit? rbts2 = ListPsnRbt.FirstOrDefault((e) =>
+                            ListRabbit? matchedSend = ListPsnRbt.FirstOrDefault((e) =>
                                 e.IdTo == pesan.rcvr_id && e.IdFrom == account.Id.ToString() && e.Pesan == pesan.content);
 
-                            if (rbts2 != null)
+                            if (matchedSend != null)
                             {
-                                await RabbitAccount(pesan, account, "", "", rbts2.IdAgent, rbts2.IdPesan, rbts2.dariCRM);
-                                ListPsnRbt.Remove(rbts2);
+                                await RabbitAccount(pesan, account, "", "", matchedSend.IdAgent, matchedSend.IdPesan, matchedSend.dariCRM);
+                                ListPsnRbt.Remove(matchedSend);
                             }
                             else
                             {

@@ -223,25 +223,25 @@ namespace ChatBukalapak
 
         public void Stop(ChatManagerShared.Account account)
         {
-            var s = 0;
+            var Step = 0;
             try
             {
-                s = 1;
+                Step = 1;
                 TimerAntrian.Stop();
                 AppDomain.CurrentDomain.ProcessExit -= CurrentDomainOnProcessExit;
                 AssemblyLoadContext.Default.Unloading -= DefaultOnUnloading;
                 Console.CancelKeyPress -= ConsoleOnCancelKeyPress;
                 client.Dispose();
-                s = 2;
+                Step = 2;
                 ChatManagerShared.ChatM.Accounts.Remove(account);
-                s = 3;
-                var kps = ((IEnumerable<KeyValuePair<string, object>>)(Dictionary<string, object>)ChatManagerShared.ChatM.LstSession).Where(x => x.Key == account.Id.ToString()).ToList();
-                // kps is a list and never null, so the Remove is always attempted; Remove on a
+                Step = 3;
+                var sessions = ((IEnumerable<KeyValuePair<string, object>>)(Dictionary<string, object>)ChatManagerShared.ChatM.LstSession).Where(x => x.Key == account.Id.ToString()).ToList();
+                // sessions is a list and never null, so the Remove is always attempted; Remove on a
                 // missing key simply returns false.
-                if (kps != null) ((Dictionary<string, object>)ChatManagerShared.ChatM.LstSession).Remove(account.Id.ToString());
+                if (sessions != null) ((Dictionary<string, object>)ChatManagerShared.ChatM.LstSession).Remove(account.Id.ToString());
                 Console.WriteLine("Stop account {0}", account.Name);
             }
-            catch (Exception ex) { Logger.Error($"Stop step {s}: {ex.Message}"); }
+            catch (Exception ex) { Logger.Error($"Stop step {Step}: {ex.Message}"); }
         }
 
         /// <summary>
@@ -250,23 +250,23 @@ namespace ChatBukalapak
         /// </summary>
         public void Delete(ChatManagerShared.Account account)
         {
-            var s = 0;
+            var Step = 0;
             try
             {
-                s = 1;
+                Step = 1;
                 TimerAntrian.Stop();
                 AppDomain.CurrentDomain.ProcessExit -= CurrentDomainOnProcessExit;
                 AssemblyLoadContext.Default.Unloading -= DefaultOnUnloading;
                 Console.CancelKeyPress -= ConsoleOnCancelKeyPress;
                 client.Dispose();
-                s = 2;
+                Step = 2;
                 ChatManagerShared.ChatM.Accounts.Remove(account);
-                s = 3;
-                var klps = ((IEnumerable<ChatManagerShared.ChatM.ListPlugins>)ChatManagerShared.ChatM.LstPlugin).Where(x => x.idAkun == account.Id.ToString()).FirstOrDefault();
-                if (klps != null) ChatManagerShared.ChatM.LstPlugin.Remove(klps);
+                Step = 3;
+                var plugin = ((IEnumerable<ChatManagerShared.ChatM.ListPlugins>)ChatManagerShared.ChatM.LstPlugin).Where(x => x.idAkun == account.Id.ToString()).FirstOrDefault();
+                if (plugin != null) ChatManagerShared.ChatM.LstPlugin.Remove(plugin);
                 Console.WriteLine("Stop account {0}", account.Name);
             }
-            catch (Exception ex) { Logger.Error($"Delete step {s}: {ex.Message}"); }
+            catch (Exception ex) { Logger.Error($"Delete step {Step}: {ex.Message}"); }
         }
 
         /// <summary>
