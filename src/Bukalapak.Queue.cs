@@ -64,9 +64,9 @@ namespace ChatBukalapak
                         foreach (var Attachment in Attachments)
                         {
                             obsalinFile.Add(new ObsalinFile() { Filename = ChatM.Cfg.BaseUrl + "file/" + Attachment.Filename, Caption = "" });
-                            // Both branches of the conditional give the same marker, so every
-                            // attachment yields the same text whatever its original name.
-                            ListTextAttachment.Add(Attachment.OriginalName != null || Attachment.OriginalName != "" ? "[-|<=bukalapak=>|-]" : "[-|<=bukalapak=>|-]");
+                            // Every attachment yields the same marker text, whatever its
+                            // original name.
+                            ListTextAttachment.Add("[-|<=bukalapak=>|-]");
                         }
                     }
                     Step = 8;
@@ -79,15 +79,15 @@ namespace ChatBukalapak
 
                         // Note carries the agent id, with "0" used when it is null. dariCRM is
                         // always false on this path because Source is "Campaign" here.
-                        ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = campaignResult.Body, dariCRM = (ToSend.Source == "OutboxCRM" ? true : false) });
+                        ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = campaignResult.Body, dariCRM = ToSend.Source == "OutboxCRM" });
 
                         // One extra bus record is added per attachment, each sharing the message
                         // id, so three files give four records in all.
-                        if (ListTextAttachment.Count() > 0)
+                        if (ListTextAttachment.Count > 0)
                         {
                             foreach (var lstatc in ListTextAttachment)
                             {
-                                ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = lstatc, dariCRM = (ToSend.Source == "OutboxCRM" ? true : false) });
+                                ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = lstatc, dariCRM = ToSend.Source == "OutboxCRM" });
                             }
                         }
 
@@ -115,25 +115,25 @@ namespace ChatBukalapak
                                         case "text":
                                             if (Bpc.payload.text != null)
                                             {
-                                                await SendMessageText(gacc.BotName + ": " + Bpc.payload.text.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1" ? true : false, replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
+                                                await SendMessageText(gacc.BotName + ": " + Bpc.payload.text.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1", replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
                                             }
                                             break;
                                         case "image":
                                             if (Bpc.payload.imageUrl != null)
                                             {
-                                                await SendMessageImage(Bpc.payload.imageUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1" ? true : false, replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
+                                                await SendMessageImage(Bpc.payload.imageUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1", replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
                                             }
                                             break;
                                         case "audio":
                                             if (Bpc.payload.audioUrl != null)
                                             {
-                                                await SendMessageText(gacc.BotName + ": Audio \n" + Bpc.payload.audioUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1" ? true : false, replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
+                                                await SendMessageText(gacc.BotName + ": Audio \n" + Bpc.payload.audioUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1", replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
                                             }
                                             break;
                                         case "video":
                                             if (Bpc.payload.videoUrl != null)
                                             {
-                                                await SendMessageText(gacc.BotName + ": Video \n" + Bpc.payload.videoUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1" ? true : false, replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
+                                                await SendMessageText(gacc.BotName + ": Video \n" + Bpc.payload.videoUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1", replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
                                             }
                                             break;
                                         case "file":
@@ -141,7 +141,7 @@ namespace ChatBukalapak
                                             // too, though the text carries just the URL.
                                             if (Bpc.payload.fileUrl != null && Bpc.payload.title != null)
                                             {
-                                                await SendMessageText(gacc.BotName + ": File \n" + Bpc.payload.fileUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1" ? true : false, replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
+                                                await SendMessageText(gacc.BotName + ": File \n" + Bpc.payload.fileUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1", replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
                                             }
                                             break;
                                         case "carousel":
@@ -160,7 +160,7 @@ namespace ChatBukalapak
                                                 }
                                                 if (itemCarousels != "")
                                                 {
-                                                    await SendMessageText(gacc.BotName + ": \n" + itemCarousels, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), 0, 0, 0, ToSend.Data.Name, ToSend.Data.DataLookupBy == "1" ? true : false, ToSend.Data.Tags, ToSend.Data.ColumnExcel);
+                                                    await SendMessageText(gacc.BotName + ": \n" + itemCarousels, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), 0, 0, 0, ToSend.Data.Name, ToSend.Data.DataLookupBy == "1", ToSend.Data.Tags, ToSend.Data.ColumnExcel);
                                                 }
                                             }
                                             break;
@@ -169,7 +169,7 @@ namespace ChatBukalapak
                                             // are dropped.
                                             if (Bpc.payload.imageUrl != null)
                                             {
-                                                await SendMessageImage(Bpc.payload.imageUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1" ? true : false, replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
+                                                await SendMessageImage(Bpc.payload.imageUrl.ToString(), ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1", replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
                                             }
                                             break;
                                         case "location":
@@ -179,7 +179,7 @@ namespace ChatBukalapak
                                                 // The address is required to be present but is not
                                                 // part of the text.
                                                 string linkMap = $"https://maps.google.com/maps?q={Bpc.payload.latitude.ToString()},{Bpc.payload.longitude.ToString()}&z=20";
-                                                await SendMessageText(gacc.BotName + ": " + linkMap, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), 0, 0, 0, ToSend.Data.Name, ToSend.Data.DataLookupBy == "1" ? true : false, ToSend.Data.Tags, ToSend.Data.ColumnExcel);
+                                                await SendMessageText(gacc.BotName + ": " + linkMap, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), 0, 0, 0, ToSend.Data.Name, ToSend.Data.DataLookupBy == "1", ToSend.Data.Tags, ToSend.Data.ColumnExcel);
                                             }
                                             break;
                                         case "choice":
@@ -197,7 +197,7 @@ namespace ChatBukalapak
                                                 }
                                                 if (TextChoices != "")
                                                 {
-                                                    await SendMessageText(gacc.BotName + ": " + Bpc.payload.text?.ToString() + "\n" + TextChoices, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1" ? true : false, replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
+                                                    await SendMessageText(gacc.BotName + ": " + Bpc.payload.text?.ToString() + "\n" + TextChoices, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), IdAlias: ToSend.Data.Name, isFromAccount: ToSend.Data.DataLookupBy == "1", replyMsg: ToSend.Data.Tags, replyType: ToSend.Data.ColumnExcel);
                                                 }
                                             }
                                             break;
@@ -214,7 +214,7 @@ namespace ChatBukalapak
                             // attachment marker. When the body is empty, the first attachment marker
                             // takes its place, and that marker is then removed so it is not counted
                             // twice.
-                            ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = campaignResult.Body == "" ? ListTextAttachment.FirstOrDefault() : campaignResult.Body, dariCRM = (ToSend.Source == "OutboxCRM" ? true : false) });
+                            ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = campaignResult.Body == "" ? ListTextAttachment.FirstOrDefault() : campaignResult.Body, dariCRM = ToSend.Source == "OutboxCRM" });
 
                             if (ListTextAttachment.Count > 0 && campaignResult.Body == "")
                             {
@@ -222,12 +222,12 @@ namespace ChatBukalapak
                             }
                             foreach (var lstatc in ListTextAttachment)
                             {
-                                ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = lstatc, dariCRM = (ToSend.Source == "OutboxCRM" ? true : false) });
+                                ListPsnRbt.Add(new ListRabbit() { IdTo = ToSend.ToId, IdFrom = ToSend.Detail.ProcessBy.ToString(), IdAgent = ToSend.Detail.Note == null ? "0" : ToSend.Detail.Note, IdPesan = AntrianQ.Id, Pesan = lstatc, dariCRM = ToSend.Source == "OutboxCRM" });
                             }
 
                             if (campaignResult.Body != "")
                             {
-                                await SendMessageText(campaignResult.Body, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), 0, 0, 0, ToSend.Data.Name, ToSend.Data.DataLookupBy == "1" ? true : false, ToSend.Data.Tags, ToSend.Data.ColumnExcel);
+                                await SendMessageText(campaignResult.Body, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), 0, 0, 0, ToSend.Data.Name, ToSend.Data.DataLookupBy == "1", ToSend.Data.Tags, ToSend.Data.ColumnExcel);
                                 // The body is cleared after sending so the attachment check below
                                 // passes. Because of this, attachments go out whenever the text
                                 // send succeeds.
@@ -236,13 +236,13 @@ namespace ChatBukalapak
 
                             // Every attachment is sent as an image by URL, whatever its actual
                             // file type.
-                            if (obsalinFile.Count() > 0 && campaignResult.Body == "")
+                            if (obsalinFile.Count > 0 && campaignResult.Body == "")
                             {
                                 Step = 13;
                                 foreach (var Attachment in obsalinFile)
                                 {
                                     Step = 16;
-                                    await SendMessageImage(Attachment.Filename, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), 0, 0, 0, ToSend.Data.Name, ToSend.Data.DataLookupBy == "1" ? true : false, ToSend.Data.Tags, ToSend.Data.ColumnExcel);
+                                    await SendMessageImage(Attachment.Filename, ToSend.ToId, ToSend.Detail.ProcessBy.ToString(), 0, 0, 0, ToSend.Data.Name, ToSend.Data.DataLookupBy == "1", ToSend.Data.Tags, ToSend.Data.ColumnExcel);
                                 }
                             }
                         }

@@ -45,7 +45,7 @@ namespace ChatBukalapak
 
             dynamic Hasil = null;
 
-            dynamic session = GetBLInstance(idAkun);
+            var session = GetBLInstance(idAkun);
             try
             {
                 Step = 1;
@@ -107,7 +107,7 @@ namespace ChatBukalapak
 
             dynamic Hasil = null;
 
-            dynamic session = GetBLInstance(idAkun);
+            var session = GetBLInstance(idAkun);
             try
             {
                 Step = 1;
@@ -216,7 +216,7 @@ namespace ChatBukalapak
                     Data.Status = 0;
                     Data.Start = DateTime.Now.ToUniversalTime();
                     Data.End = DateTime.Now.ToUniversalTime();
-                    Data.ChannelId = 1492;
+                    Data.ChannelId = ToolId;
                     Data.ChannelNm = "Bukalapak";
                     Data.AccountIds = "0";
                     Data.ListIds = "0";
@@ -280,7 +280,7 @@ namespace ChatBukalapak
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error($"RabbitAccountFailed step {Step} : {ex.Message}", "Error");
+                    Logger.Error($"RabbitAccountFailed step {Step} : {ex.Message}");
                 }
 
                 Step = 99;
@@ -288,7 +288,7 @@ namespace ChatBukalapak
             }
             catch (Exception ex)
             {
-                Logger.Error($"RabbitAccountFailed step {Step} : {ex.Message}", "Error");
+                Logger.Error($"RabbitAccountFailed step {Step} : {ex.Message}");
             }
         }
 
@@ -374,7 +374,7 @@ namespace ChatBukalapak
                     Detail.ContactId = 0;
                     // The sender profile text travels in Detail.Subject. An empty profile stays
                     // empty.
-                    Detail.Subject = (senderProfile != "" ? senderProfile : "");
+                    Detail.Subject = senderProfile;
                     Detail.BodyType = 1;
                     Detail.Status = 1;
 
@@ -385,18 +385,13 @@ namespace ChatBukalapak
                     if (msgType.Count > 0)
                     {
                         var msgTypeType = msgType[0].type;
-                        var msgTypeReferenceType = msgType[0].reference_type;
                         // When there is more than one type entry, the message is treated as a
                         // reply (status 11). The kind of content comes from the first entry.
                         if (msgType.Count > 1)
                         {
-                            var replyMessageTypes = msgType[1].referenced_message?.types;
-
                             Detail.Status = 11;
 
-                            var typeReply = message?.types[0].type;
-
-                            if (typeReply == "image")
+                            if (msgTypeType == "image")
                             {
                                 Detail.BodyType = 3;
                                 var ImgContact = new Dictionary<string, object>();
@@ -405,12 +400,12 @@ namespace ChatBukalapak
                                 ImgContact.Add("Filename", message?.content);
                                 Detail.Body = JsonConvert.SerializeObject(ImgContact);
                             }
-                            else if (typeReply == "products")
+                            else if (msgTypeType == "products")
                             {
                                 Detail.BodyType = 11;
                                 Data.BodyHtml = PesanProduk;
                             }
-                            else if (typeReply == "transaction")
+                            else if (msgTypeType == "transaction")
                             {
                                 Detail.BodyType = 14;
                                 Data.BodyHtml = PesanTransaksi;
@@ -505,7 +500,6 @@ namespace ChatBukalapak
                 // falls back to Data.Body, which was set to "".
                 if (Bot != null && account.BotActive == 1)
                 {
-                    var bodyType = Detail.BodyType;
                     Inbox.AddMessage(LstQueue.SenderId, LstQueue.SenderName, Detail.Body != null && Detail.Body != "" ? Detail.Body : Data.Body, "text");
                 }
 
@@ -607,29 +601,24 @@ namespace ChatBukalapak
                     if (msgType.Count > 0)
                     {
                         var msgTypeType = msgType[0].type;
-                        var msgTypeReferenceType = msgType[0].reference_type;
 
                         if (msgType.Count > 1)
                         {
-                            var replyMessageTypes = msgType[1].referenced_message?.types;
-
                             Detail.Status = 11;
 
-                            var typeReply = message?.types[0].type;
-
-                            if (typeReply == "image")
+                            if (msgTypeType == "image")
                             {
                                 Detail.BodyType = 3;
                                 var ImgContact = new Dictionary<string, object>();
                                 ImgContact.Add("Filename", message?.content);
                                 Detail.Body = JsonConvert.SerializeObject(ImgContact);
                             }
-                            else if (typeReply == "products")
+                            else if (msgTypeType == "products")
                             {
                                 Detail.BodyType = 11;
                                 Data.BodyHtml = PesanProduk;
                             }
-                            else if (typeReply == "transaction")
+                            else if (msgTypeType == "transaction")
                             {
                                 Detail.BodyType = 14;
                                 Data.BodyHtml = PesanTransaksi;

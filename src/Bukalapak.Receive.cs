@@ -73,7 +73,7 @@ namespace ChatBukalapak
 
                     List<object> storageMsgResponeServer = new List<object>();
                     Step = 52;
-                    dynamic pingRoomServer = new BukalapakPingRoomServer
+                    var pingRoomServer = new BukalapakPingRoomServer
                     {
                         cmd = "ACKROOMSERVER",
                         data = new BukalapakPingRoomServerData
@@ -137,7 +137,7 @@ namespace ChatBukalapak
 
 
                         Step = 61;
-                        dynamic pingValueServer = new BukalapakPingValueServer
+                        var pingValueServer = new BukalapakPingValueServer
                         {
                             cmd = "ACKVALUESERVER",
                             data = new BukalapakPingValueServerData
@@ -175,7 +175,7 @@ namespace ChatBukalapak
 
                     List<object> storageMsgResponeServer = new List<object>();
                     Step = 62;
-                    dynamic pingOnlineServer = new BukalapakPingOnlineServer
+                    var pingOnlineServer = new BukalapakPingOnlineServer
                     {
                         cmd = "ACKONLINESERVER",
                         data = new BukalapakPingOnlineServerData
@@ -205,7 +205,7 @@ namespace ChatBukalapak
                     Step = 5;
                     // The acknowledgement carries the envelope's sv_ts, not data.msg_sv_ts. A
                     // missing sv_ts makes the long cast throw, and the error is logged at step 5.
-                    dynamic pingServer = new BukalapakPingServer
+                    var pingServer = new BukalapakPingServer
                     {
                         cmd = "ACKSERVER",
                         data = new BukalapakPingServerData
@@ -250,7 +250,6 @@ namespace ChatBukalapak
                     // Round-tripping through JSON converts the dynamic data into the typed model.
                     // Fields missing from the payload stay at their defaults.
                     BukalapakDatas pesan = JsonConvert.DeserializeObject<BukalapakDatas>(json);
-                    Produk PesanProduk = new Produk();
 
                     // The sender id decides the direction. Anything not from sndr_idvalidasi is
                     // treated as an incoming contact message and goes to RabbitContact. Messages
@@ -313,7 +312,7 @@ namespace ChatBukalapak
                                             };
                                             Step = 7;
 
-                                            await RabbitContact(pesan, account, Newtonsoft.Json.JsonConvert.SerializeObject(PesanProduks), "", senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                            await RabbitContact(pesan, account, Newtonsoft.Json.JsonConvert.SerializeObject(PesanProduks), "", senderName, senderProfile, senderUrl);
 
                                         }
 
@@ -384,7 +383,7 @@ namespace ChatBukalapak
                                         {"url_invoice", $"https://www.bukalapak.com/payment/invoices/{inv.data.invoice_id}"}};
 
                                             Logger.Debug($"From : {pesan.sndr_id} - Invoice [{inv.data.transaction_id}]");
-                                            await RabbitContact(pesan, account, "", Newtonsoft.Json.JsonConvert.SerializeObject(OrderObjObsalin), senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                            await RabbitContact(pesan, account, "", Newtonsoft.Json.JsonConvert.SerializeObject(OrderObjObsalin), senderName, senderProfile, senderUrl);
 
                                             // When the invoice card has accompanying text, that
                                             // text is sent as a second, plain message after the
@@ -397,7 +396,7 @@ namespace ChatBukalapak
                                                 // sent separately above.
                                                 pesan.types = new List<BukalapakDatasType>();
 
-                                                await RabbitContact(pesan, account, "", "", senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                                await RabbitContact(pesan, account, "", "", senderName, senderProfile, senderUrl);
                                             }
                                         }
                                     }
@@ -407,7 +406,7 @@ namespace ChatBukalapak
                                 {
                                     Step = 8;
                                     Logger.Debug("From : " + pesan.sndr_id + " - " + pesan.content);
-                                    await RabbitContact(pesan, account, "", "", senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                    await RabbitContact(pesan, account, "", "", senderName, senderProfile, senderUrl);
 
                                 }
                             }
@@ -436,7 +435,7 @@ namespace ChatBukalapak
                                             };
                                             Step = 9;
 
-                                            await RabbitContact(pesan, account, Newtonsoft.Json.JsonConvert.SerializeObject(PesanProduks), "", senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                            await RabbitContact(pesan, account, Newtonsoft.Json.JsonConvert.SerializeObject(PesanProduks), "", senderName, senderProfile, senderUrl);
 
                                             // In the single-type case the text is re-sent after
                                             // every product. With N products, this yields N
@@ -447,7 +446,7 @@ namespace ChatBukalapak
                                                 var productTypes = pesan.types;
                                                 pesan.types = new List<BukalapakDatasType>();
 
-                                                await RabbitContact(pesan, account, "", "", senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                                await RabbitContact(pesan, account, "", "", senderName, senderProfile, senderUrl);
                                                 pesan.types = productTypes;
                                             }
                                         }
@@ -499,14 +498,14 @@ namespace ChatBukalapak
                                         {"url_invoice", $"https://www.bukalapak.com/payment/invoices/{inv.data.invoice_id}"}};
 
                                             Logger.Debug($"From : {pesan.sndr_id} - Invoice [{inv.data.transaction_id}]");
-                                            await RabbitContact(pesan, account, "", Newtonsoft.Json.JsonConvert.SerializeObject(OrderObjObsalin), senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                            await RabbitContact(pesan, account, "", Newtonsoft.Json.JsonConvert.SerializeObject(OrderObjObsalin), senderName, senderProfile, senderUrl);
 
                                             if (pesan.content != null & pesan.content != "")
                                             {
                                                 Logger.Debug("From : " + pesan.sndr_id + " - " + pesan.content);
                                                 pesan.types = new List<BukalapakDatasType>();
 
-                                                await RabbitContact(pesan, account, "", "", senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                                await RabbitContact(pesan, account, "", "", senderName, senderProfile, senderUrl);
                                             }
                                         }
                                     }
@@ -515,7 +514,7 @@ namespace ChatBukalapak
                                 {
                                     Step = 10;
                                     Logger.Debug("From : " + pesan.sndr_id + " - " + pesan.content);
-                                    await RabbitContact(pesan, account, "", "", senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                                    await RabbitContact(pesan, account, "", "", senderName, senderProfile, senderUrl);
 
                                 }
                             }
@@ -524,7 +523,7 @@ namespace ChatBukalapak
                         {
                             Step = 11;
                             Logger.Debug("From : " + pesan.sndr_id + " - " + pesan.content);
-                            await RabbitContact(pesan, account, "", "", senderName != "" ? senderName : "", senderProfile != "" ? senderProfile : "", senderUrl != "" ? senderUrl : "");
+                            await RabbitContact(pesan, account, "", "", senderName, senderProfile, senderUrl);
 
 
                         }
@@ -602,7 +601,7 @@ namespace ChatBukalapak
 
                                     // The buyer-side invoice is only looked up when an instance
                                     // exists for this account.
-                                    dynamic session = GetBLInstance(account.Id.ToString());
+                                    var session = GetBLInstance(account.Id.ToString());
                                     if (session != null)
                                     {
                                         // For outgoing messages the contact is the receiver, so

@@ -76,7 +76,7 @@ namespace ChatBukalapak
                 if (Session == null)
                 {
                     Session = JsonConvert.DeserializeObject<BukalapakData.BukalapakSessionData>(ckSession.data);
-                    ((Dictionary<string, object>)ChatManagerShared.ChatM.LstSession).Add(account.Id.ToString(), Session);
+                    ChatManagerShared.ChatM.LstSession.Add(account.Id.ToString(), Session);
                 }
 
                 Outbox = new BukalapakOutbox(this, ckSession.IntervalMin, ckSession.IntervalMax);
@@ -235,10 +235,10 @@ namespace ChatBukalapak
                 Step = 2;
                 ChatManagerShared.ChatM.Accounts.Remove(account);
                 Step = 3;
-                var sessions = ((IEnumerable<KeyValuePair<string, object>>)(Dictionary<string, object>)ChatManagerShared.ChatM.LstSession).Where(x => x.Key == account.Id.ToString()).ToList();
+                var sessions = ChatManagerShared.ChatM.LstSession.Where(x => x.Key == account.Id.ToString()).ToList();
                 // sessions is a list and never null, so the Remove is always attempted; Remove on a
                 // missing key simply returns false.
-                if (sessions != null) ((Dictionary<string, object>)ChatManagerShared.ChatM.LstSession).Remove(account.Id.ToString());
+                if (sessions != null) ChatManagerShared.ChatM.LstSession.Remove(account.Id.ToString());
                 Console.WriteLine("Stop account {0}", account.Name);
             }
             catch (Exception ex) { Logger.Error($"Stop step {Step}: {ex.Message}"); }
@@ -262,7 +262,7 @@ namespace ChatBukalapak
                 Step = 2;
                 ChatManagerShared.ChatM.Accounts.Remove(account);
                 Step = 3;
-                var plugin = ((IEnumerable<ChatManagerShared.ChatM.ListPlugins>)ChatManagerShared.ChatM.LstPlugin).Where(x => x.idAkun == account.Id.ToString()).FirstOrDefault();
+                var plugin = ChatManagerShared.ChatM.LstPlugin.Where(x => x.idAkun == account.Id.ToString()).FirstOrDefault();
                 if (plugin != null) ChatManagerShared.ChatM.LstPlugin.Remove(plugin);
                 Console.WriteLine("Stop account {0}", account.Name);
             }
