@@ -26,7 +26,6 @@ namespace ChatBukalapak
             {
                 Step = 1;
                 TimerAntrian.Stop();
-                List<RabbitMsg> ListLocalMsgQueue = new List<RabbitMsg>();
 
                 Step = 2;
                 // Takes a snapshot of the shared queue with null entries skipped, keeping only
@@ -45,7 +44,6 @@ namespace ChatBukalapak
                     Step = 3;
                     var AntrianQ = ToSend.Data;
                     var campaignResult = ToSend.Detail;
-                    var Contact = ToSend.Contact;
                     Step = 5;
                     // The body is always the first text entry, even when empty, because the
                     // campaign outbox call takes it as a list.
